@@ -8,6 +8,18 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace ClassicLauncher {
+    static class Resource {
+        public static Image Image(string name){using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream(name))using(var image=new Bitmap(stream))return new Bitmap(image);}
+    }
+    sealed class SkinButton:Control {
+        static readonly Font face=new Font("Segoe UI",10,FontStyle.Bold);
+        public SkinButton(string text){Text=text;Size=new Size(126,36);Font=face;Cursor=Cursors.Hand;SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);}
+        protected override void OnEnabledChanged(EventArgs e){Invalidate();base.OnEnabledChanged(e);}
+        protected override void OnPaint(PaintEventArgs e){
+            using(var fill=new SolidBrush(Enabled?Color.FromArgb(58,43,24):Color.FromArgb(40,37,34)))using(var border=new Pen(Enabled?Color.FromArgb(231,196,121):Color.FromArgb(90,84,76))){e.Graphics.FillRectangle(fill,ClientRectangle);e.Graphics.DrawRectangle(border,0,0,Width-1,Height-1);}
+            TextRenderer.DrawText(e.Graphics,Text,Font,ClientRectangle,Enabled?Color.FromArgb(234,202,139):Color.FromArgb(120,113,104),TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
+        }
+    }
     sealed class NewsPanel:ScrollableControl {
         public News[] News=new News[0];
         readonly Font heading=new Font("Segoe UI",12,FontStyle.Bold),body=new Font("Segoe UI",10);
