@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
@@ -89,7 +90,7 @@ namespace ClassicLauncher
         {
             SafePath(relative);
             string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-            if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Path outside client folder.");
+            if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Path outside client folder.");
             NoLinks(full);
             return full;
         }
@@ -181,5 +182,153 @@ namespace ClassicLauncher
                 }
             }
         }
+    }
+
+    public static class Program
+    {
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            if (args.Length == 3 && args[0] == "--finish") { Finish(int.Parse(args[1]), args[2]); return; }
+            Application.EnableVisualStyles();
+            Application.Run(new LauncherForm(Path.GetDirectoryName(Application.ExecutablePath), args.Contains("--preview")));
+        }
+
+        public static Trust LoadTrust()
+        {
+            return Data.Json.Deserialize<Trust>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "trust.json"), Data.Utf8));
+        }
+
+        // The finisher: a copy of the old launcher that applies a staged self-update once the launcher has exited.
+        static void Finish(int launcher, string path)
+        {
+            try { using (Process process = Process.GetProcessById(launcher)) process.WaitForExit(); } catch (ArgumentException) { }
+            string root = Path.GetDirectoryName(path);
+            using (Updater updater = new Updater(root, null, null, path)) updater.Apply(updater.Pending(), delegate { });
+            Process.Start(new ProcessStartInfo(path) { WorkingDirectory = root, UseShellExecute = false });
+        }
+    }
+
+    public sealed class Updater : IDisposable
+    {
+        public readonly Trust Trust;
+        private readonly string root, self, state, work;
+        private readonly ITransport transport;
+        private readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
+        private string releaseId;
+
+        public Updater(string directory, Trust trust, ITransport service, string launcher)
+        {
+            root = Path.GetFullPath(directory); Trust = trust; transport = service;
+            self = Path.GetFullPath(launcher ?? Application.ExecutablePath);
+            state = Path.Combine(root, ".launcher"); work = Path.Combine(state, "update");
+        }
+
+        private string Staged(int index) { return Path.Combine(work, index + ".new"); }
+        private string Backup(int index) { return Path.Combine(work, index + ".old"); }
+        private static bool GameRunning() { return Process.GetProcessesByName("TClient").Length > 0; }
+
+        public Journal Pending() { return Data.Json.Deserialize<Journal>(File.ReadAllText(Path.Combine(work, "journal.json"), Data.Utf8)); }
+
+        public ServerStatus Status()
+        {
+            byte[] bytes = new byte[16]; random.GetBytes(bytes);
+            string nonce = BitConverter.ToString(bytes).Replace("-", "");
+            ServerStatus status = Data.Json.Deserialize<ServerStatus>(transport.Get("/status?nonce=" + nonce));
+            if (status == null || status.schemaVersion != 1 || status.nonce != nonce) throw new InvalidDataException("Invalid server status.");
+            releaseId = status.releaseId;
+            return status;
+        }
+
+        public string Envelope() { return transport.Get("/catalog/" + releaseId); }
+
+        public List<ClientFile> Differences(Catalog catalog, Action<Progress> report, CancellationToken cancel)
+        {
+            List<ClientFile> files = new List<ClientFile>();
+            for (int i = 0; i < catalog.files.Length; i++)
+            {
+                cancel.ThrowIfCancellationRequested();
+                ClientFile file = catalog.files[i]; string path = Data.Under(root, file.path);
+                report(new Progress { message = "Checking " + file.path, totalPercent = i * 100 / catalog.files.Length });
+                if (!File.Exists(path) || new FileInfo(path).Length != file.size || Data.FileHash(path) != file.sha256) files.Add(file);
+            }
+            return files;
+        }
+
+        public Journal Prepare(string envelope, Catalog catalog, List<ClientFile> files, Action<Progress> report, CancellationToken cancel)
+        {
+            long total = files.Sum(file => file.size), done = 0;
+            if (new DriveInfo(Path.GetPathRoot(root)).AvailableFreeSpace < total) throw new IOException("Not enough free space to download the update.");
+            Directory.CreateDirectory(work);
+            Entry[] entries = new Entry[files.Count];
+            for (int i = 0; i < files.Count; i++)
+            {
+                ClientFile file = files[i]; string target = Data.Under(root, file.path); long before = done;
+                transport.Download(file, Staged(i), delegate (int percent) { report(new Progress { message = "Downloading " + file.path, filePercent = percent, totalPercent = (int)(total == 0 ? 100 : (before + file.size * percent / 100) * 100 / total) }); }, cancel);
+                if (Data.FileHash(Staged(i)) != file.sha256) throw new InvalidDataException("Downloaded file failed verification: " + file.path);
+                done += file.size;
+                bool existed = File.Exists(target);
+                entries[i] = new Entry { path = file.path, sha256 = file.sha256, size = file.size, existed = existed, oldSha256 = existed ? Data.FileHash(target) : null };
+            }
+            Journal journal = new Journal { state = "prepared", id = catalog.releaseId, envelope = envelope, entries = entries };
+            Data.WriteAtomic(Path.Combine(work, "journal.json"), Data.Json.Serialize(journal));
+            return journal;
+        }
+
+        public bool SelfUpdate(Journal journal)
+        {
+            return journal.entries.Any(entry => Data.Under(root, entry.path).Equals(self, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public void Apply(Journal journal, Action<Progress> report)
+        {
+            if (GameRunning()) throw new IOException("Close the game before the update is applied.");
+            journal.state = "applying"; Data.WriteAtomic(Path.Combine(work, "journal.json"), Data.Json.Serialize(journal));
+            for (int i = 0; i < journal.entries.Length; i++)
+            {
+                Entry entry = journal.entries[i]; string target = Data.Under(root, entry.path);
+                report(new Progress { message = "Applying " + entry.path, filePercent = 100, totalPercent = i * 100 / journal.entries.Length });
+                if (entry.existed) Data.FileRetry(delegate { File.Move(target, Backup(i)); });
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Move(Staged(i), target);
+            }
+            Directory.Delete(work, true);
+        }
+
+        // Undoes an update cut off while applying: each file that was placed goes back to staging, each backup back to its place.
+        public void Recover()
+        {
+            if (File.Exists(Path.Combine(work, "journal.json")))
+            {
+                Journal journal = Pending();
+                for (int i = journal.entries.Length - 1; i >= 0 && journal.state == "applying"; i--)
+                {
+                    string target = Data.Under(root, journal.entries[i].path);
+                    if (!File.Exists(Staged(i)) && File.Exists(target)) Data.FileRetry(delegate { File.Move(target, Staged(i)); });
+                    if (File.Exists(Backup(i))) File.Move(Backup(i), target);
+                }
+            }
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            if (File.Exists(Path.Combine(state, "finisher.exe"))) File.Delete(Path.Combine(state, "finisher.exe"));
+        }
+
+        public void StartFinisher(Journal journal)
+        {
+            string finisher = Path.Combine(state, "finisher.exe");
+            File.Copy(self, finisher, true);
+            using (Process current = Process.GetCurrentProcess())
+                Process.Start(new ProcessStartInfo(finisher, "--finish " + current.Id + " \"" + self + "\"") { WorkingDirectory = root, UseShellExecute = false });
+        }
+
+        public void Launch(Catalog catalog)
+        {
+            if (GameRunning()) throw new InvalidOperationException("The game is already running.");
+            ClientFile client = catalog.files.First(file => file.path == "TClient.exe");
+            string path = Data.Under(root, client.path);
+            if (!File.Exists(path) || Data.FileHash(path) != client.sha256) throw new InvalidDataException("The game client does not match the update.");
+            Process.Start(new ProcessStartInfo(path) { WorkingDirectory = root, UseShellExecute = false });
+        }
+
+        public void Dispose() { random.Dispose(); }
     }
 }
