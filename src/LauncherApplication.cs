@@ -212,7 +212,7 @@ namespace ClassicLauncher
     public sealed class Updater : IDisposable
     {
         public readonly Trust Trust;
-        private readonly string root, self, state, work;
+        private readonly string root, self, work, journalFile, finisher;
         private readonly ITransport transport;
         private readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
         private string releaseId;
@@ -221,14 +221,15 @@ namespace ClassicLauncher
         {
             root = Path.GetFullPath(directory); Trust = trust; transport = service;
             self = Path.GetFullPath(launcher ?? Application.ExecutablePath);
-            state = Path.Combine(root, ".launcher"); work = Path.Combine(state, "update");
+            work = Path.Combine(root, ".launcher", "update"); journalFile = Path.Combine(work, "journal.json"); finisher = Path.Combine(root, ".launcher", "finisher.exe");
         }
 
         private string Staged(int index) { return Path.Combine(work, index + ".new"); }
         private string Backup(int index) { return Path.Combine(work, index + ".old"); }
         private static bool GameRunning() { return Process.GetProcessesByName("TClient").Length > 0; }
 
-        public Journal Pending() { return Data.Json.Deserialize<Journal>(File.ReadAllText(Path.Combine(work, "journal.json"), Data.Utf8)); }
+        public Journal Pending() { return Data.Json.Deserialize<Journal>(File.ReadAllText(journalFile, Data.Utf8)); }
+        private void Save(Journal journal) { Data.WriteAtomic(journalFile, Data.Json.Serialize(journal)); }
 
         public ServerStatus Status()
         {
@@ -271,7 +272,7 @@ namespace ClassicLauncher
                 entries[i] = new Entry { path = file.path, sha256 = file.sha256, size = file.size, existed = existed, oldSha256 = existed ? Data.FileHash(target) : null };
             }
             Journal journal = new Journal { state = "prepared", id = catalog.releaseId, envelope = envelope, entries = entries };
-            Data.WriteAtomic(Path.Combine(work, "journal.json"), Data.Json.Serialize(journal));
+            Save(journal);
             return journal;
         }
 
@@ -283,14 +284,14 @@ namespace ClassicLauncher
         public void Apply(Journal journal, Action<Progress> report)
         {
             if (GameRunning()) throw new IOException("Close the game before the update is applied.");
-            journal.state = "applying"; Data.WriteAtomic(Path.Combine(work, "journal.json"), Data.Json.Serialize(journal));
+            journal.state = "applying"; Save(journal);
             for (int i = 0; i < journal.entries.Length; i++)
             {
                 Entry entry = journal.entries[i]; string target = Data.Under(root, entry.path);
                 report(new Progress { message = "Applying " + entry.path, filePercent = 100, totalPercent = i * 100 / journal.entries.Length });
                 if (entry.existed) Data.FileRetry(delegate { File.Move(target, Backup(i)); });
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Move(Staged(i), target);
+                Data.FileRetry(delegate { File.Move(Staged(i), target); });
             }
             Directory.Delete(work, true);
         }
@@ -298,23 +299,23 @@ namespace ClassicLauncher
         // Undoes an update cut off while applying: each file that was placed goes back to staging, each backup back to its place.
         public void Recover()
         {
-            if (File.Exists(Path.Combine(work, "journal.json")))
+            if (File.Exists(journalFile))
             {
                 Journal journal = Pending();
                 for (int i = journal.entries.Length - 1; i >= 0 && journal.state == "applying"; i--)
                 {
                     string target = Data.Under(root, journal.entries[i].path);
                     if (!File.Exists(Staged(i)) && File.Exists(target)) Data.FileRetry(delegate { File.Move(target, Staged(i)); });
-                    if (File.Exists(Backup(i))) File.Move(Backup(i), target);
+                    if (File.Exists(Backup(i))) Data.FileRetry(delegate { File.Move(Backup(i), target); });
                 }
             }
             if (Directory.Exists(work)) Directory.Delete(work, true);
-            if (File.Exists(Path.Combine(state, "finisher.exe"))) File.Delete(Path.Combine(state, "finisher.exe"));
+            if (File.Exists(finisher)) File.Delete(finisher);
         }
 
         public void StartFinisher(Journal journal)
         {
-            string finisher = Path.Combine(state, "finisher.exe");
+            if (GameRunning()) throw new IOException("Close the game before the launcher updates itself.");
             File.Copy(self, finisher, true);
             using (Process current = Process.GetCurrentProcess())
                 Process.Start(new ProcessStartInfo(finisher, "--finish " + current.Id + " \"" + self + "\"") { WorkingDirectory = root, UseShellExecute = false });
