@@ -41,21 +41,17 @@ namespace ClassicLauncher.Tests
 
     public class LauncherTests
     {
-        // The sequence of LauncherForm.Check, without the window.
-        static Catalog Check(Updater updater)
+        // The sequence of LauncherForm.Check, without the window; cut runs between Prepare and Apply.
+        static Catalog Check(Updater updater, Action cut = null)
         {
             updater.Recover(); updater.Status(); string envelope = updater.Envelope();
             Catalog catalog = Data.VerifyCatalog(envelope, updater.Trust);
             var files = updater.Differences(catalog, delegate { }, CancellationToken.None);
-            if (files.Count > 0) updater.Apply(updater.Prepare(envelope, catalog, files, delegate { }, CancellationToken.None), delegate { });
+            if (files.Count == 0) return catalog;
+            Journal journal = updater.Prepare(envelope, catalog, files, delegate { }, CancellationToken.None);
+            cut?.Invoke();
+            updater.Apply(journal, delegate { });
             return catalog;
-        }
-
-        static Journal Stage(Service service, Updater updater)
-        {
-            updater.Status(); string envelope = updater.Envelope();
-            Catalog catalog = Data.VerifyCatalog(envelope, service.Trust);
-            return updater.Prepare(envelope, catalog, updater.Differences(catalog, delegate { }, CancellationToken.None), delegate { }, CancellationToken.None);
         }
 
         [Fact]
@@ -115,9 +111,7 @@ namespace ClassicLauncher.Tests
             using (Updater updater = service.Updater())
             {
                 File.WriteAllText(Path.Combine(service.Client, "dxvk.conf"), "old"); File.Delete(Path.Combine(service.Client, "d3d9.dll"));
-                Journal journal = Stage(service, updater);
-                File.Delete(Path.Combine(service.Client, ".launcher", "update", "1.new"));
-                Assert.Throws<FileNotFoundException>(() => updater.Apply(journal, delegate { }));
+                Assert.Throws<FileNotFoundException>(() => Check(updater, () => File.Delete(Path.Combine(service.Client, ".launcher", "update", "1.new"))));
                 updater.Recover();
                 Assert.Equal("old", service.Read("dxvk.conf"));
                 Assert.False(File.Exists(Path.Combine(service.Client, "d3d9.dll")));
