@@ -51,7 +51,7 @@ namespace ClassicLauncher {
         [DllImport("user32.dll")]static extern bool ReleaseCapture();[DllImport("user32.dll")]static extern IntPtr SendMessage(IntPtr handle,int message,int wParam,int lParam);
         public LauncherForm(string directory,bool isPreview){
             root=directory;preview=isPreview;background=Resource.Image("background.bmp");
-            AutoScaleMode=AutoScaleMode.None;ClientSize=new Size(785,535);FormBorderStyle=FormBorderStyle.None;StartPosition=FormStartPosition.CenterScreen;Text=$"4Story Classic";DoubleBuffered=true;
+            AutoScaleMode=AutoScaleMode.None;ClientSize=new Size(785,535);FormBorderStyle=FormBorderStyle.None;StartPosition=FormStartPosition.CenterScreen;Text="4Story Classic";DoubleBuffered=true;
             using(var iconStream=Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher.ico"))Icon=new Icon(iconStream);
             articles=new NewsPanel{Location=new Point(238,99),Size=new Size(515,260)};Controls.Add(articles);
             statusLabel=new Label{Location=new Point(242,369),Size=new Size(510,30),ForeColor=Color.FromArgb(234,202,139),BackColor=Color.FromArgb(22,19,16),Font=new Font("Segoe UI",9),Text="Checking for updates..."};
